@@ -6,7 +6,6 @@ using System.Dynamic;
 using System.Net;
 using Android.App;
 using Android.Content;
-using Android.Runtime;
 using Android.Views;
 using Android.Widget;
 using Android.OS;
@@ -18,8 +17,6 @@ using Project.WebHost.Cad.View.Items;
 using Project.WebHost.Cad.View;
 using Project.Utils.Cad;
 using NorroLix.Utils.File;
-using NorroLix.Utils.PlatformSpecific;
-using Xamarin.Essentials;
 
 
 namespace Project.WebHost.Cad.Utils
@@ -75,11 +72,10 @@ namespace Project.WebHost.Cad.Utils
             }
             else if (id == "SetCache")
             {
-                // cmd.c is read but the sibling search starts from the itemInstance field. A
-                // wrong-typed c still throws at this line.
+                // The sibling search starts from cmd.c. A wrong-typed c throws at this line.
                 CadItemInstance ii = cmd.c;
                 int ID = cmd.id;
-                CadItemInstance i = CadController.FirstOrDefaultBrotherItemInstance(itemInstance, (_ii) => _ii.Item.CodItemType == ID);
+                CadItemInstance i = CadController.FirstOrDefaultBrotherItemInstance(ii, (_ii) => _ii.Item.CodItemType == ID);
                 if (i == null || i.Item == null)
                 {
                     return false;
@@ -96,7 +92,7 @@ namespace Project.WebHost.Cad.Utils
             {
                 CadItemInstance ii = cmd.c;
                 int ID = cmd.id;
-                CadItemInstance i = CadController.FirstOrDefaultBrotherItemInstance(itemInstance, (_ii) => _ii.Item.CodItemType == ID);
+                CadItemInstance i = CadController.FirstOrDefaultBrotherItemInstance(ii, (_ii) => _ii.Item.CodItemType == ID);
                 if (i == null || i.Item == null)
                 {
                     return false;

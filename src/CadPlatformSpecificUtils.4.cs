@@ -8,15 +8,11 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Dynamic;
 using Project.WebHost.Cad.View;
-using Xamarin.Essentials;
 using Project.WebHost.Web;
-using IRemoteAPI = Project.Utils.Cad.IRemoteAPI;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using AndroidX.Core.Content;
-using Java.Net;
 
 namespace Project.WebHost.Cad.Utils
 {

@@ -45,8 +45,6 @@ namespace Project.WebHost.Cad.View.Items
 
     public class ItemTabPage : Item
     {
-        public bool collapsed;
-
         public ItemTabPage(CadViewer viewer, CadItemInstance ii) : base(viewer, ii) { }
 
         public void Collapse() => Show(false);
@@ -61,7 +59,6 @@ namespace Project.WebHost.Cad.View.Items
 
         void Show(bool expanded)
         {
-            collapsed = !expanded;
             foreach (Item item in viewer.Items.Where(i => itemInstance.Descendants(false).Contains(i.itemInstance)))
                 item.view.Visibility = expanded ? ViewStates.Visible : ViewStates.Gone;
         }

@@ -23,9 +23,11 @@ namespace NorroLix.Utils.File
             System.IO.File.WriteAllBytes(Path.Combine(Downloads, filename), data);
 
         /// <summary>False when the downloads hold no such file.</summary>
-        public static bool DeleteFile(string filename, Activity activity)
+        public static bool DeleteFile(string filename, Activity activity) => Delete(Path.Combine(Downloads, filename));
+
+        /// <summary>False when there is no such file.</summary>
+        internal static bool Delete(string path)
         {
-            string path = Path.Combine(Downloads, filename);
             if (!System.IO.File.Exists(path))
                 return false;
             System.IO.File.Delete(path);

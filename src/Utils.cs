@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Android.App;
+using NorroLix.Utils.File;
 using SQLite;
 
 namespace NorroLix.Utils
@@ -97,13 +98,6 @@ namespace NorroLix.Utils.Image
         }
 
         /// <summary>False when the pictures hold no such file.</summary>
-        public static bool DeleteImage(string filename, Activity activity)
-        {
-            string path = Path.Combine(Pictures, filename);
-            if (!System.IO.File.Exists(path))
-                return false;
-            System.IO.File.Delete(path);
-            return true;
-        }
+        public static bool DeleteImage(string filename, Activity activity) => MobileFileUtils.Delete(Path.Combine(Pictures, filename));
     }
 }

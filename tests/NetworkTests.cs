@@ -25,6 +25,7 @@ public class NetworkTests
     [Fact]
     public void GetLocations_ChainsPivotRowsElseTakesTheFirstInRange()
     {
+        Start();
         CommonData.db.DeleteAll<LOCATION>();
         CommonData.db.InsertAll(new[] { Row(1, 1, false), Row(2, 2, true), Row(3, 3, false), Row(4, 4, true), Row(30, 5, false, 9), Row(31, 6, false) });
         var chain = GetLocations(T0, T0.AddMinutes(10)).Single();

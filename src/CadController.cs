@@ -122,7 +122,7 @@ namespace Project.Utils.Cad
                     DataRow[] rows = GetItemInstanceDICTEntriesAsRows(dependent, true);
                     DataTable choices = rows.Length > 0 ? rows.CopyToDataTable() : ItemChoices.Clone();
                     UpdateItemChoicesVR?.Invoke(dependent.Item, choices);
-                    if (!rows.Any(r => r["VALUE"].ToString() == dependent.Value))
+                    if (dependent.Value != null && !rows.Any(r => r["VALUE"].ToString() == dependent.Value))
                         SetItemInstanceValue(dependent, null);
                 }
             }
@@ -162,11 +162,14 @@ namespace Project.Utils.Cad
             if (!ii.Item.isDICTOwner || ii.Item.DICT == null)
                 return new DataRow[0];
             IEnumerable<DataRow> rows = ii.Item.DICT.Rows.Cast<DataRow>();
-            CadItemInstance parent = ii.Item.DICTParent == null ? null : FirstOrDefaultBrotherItemInstance(ii, p => p.Item == ii.Item.DICTParent);
+            CadItemInstance parent = DICTParentInstance(ii);
             if (current && parent != null)
                 rows = rows.Where(r => r["PARENT"].ToString() == parent.Value);
             return rows.ToArray();
         }
+
+        static CadItemInstance DICTParentInstance(CadItemInstance ii) =>
+            ii.Item.DICTParent == null ? null : FirstOrDefaultBrotherItemInstance(ii, p => p.Item == ii.Item.DICTParent);
 
         public object GetItemInstanceDICTEntries(CadItemInstance ii) => GetJsonFromRows(GetItemInstanceDICTEntriesAsRows(ii, true));
 
@@ -186,7 +189,7 @@ namespace Project.Utils.Cad
             if (row == null)
                 return false;
             var result = new List<Tuple<CadItemInstance, string>>();
-            CadItemInstance parent = ii.Item.DICTParent == null ? null : FirstOrDefaultBrotherItemInstance(ii, p => p.Item == ii.Item.DICTParent);
+            CadItemInstance parent = DICTParentInstance(ii);
             if (parent != null && parent.Value != row["PARENT"].ToString())
             {
                 if (!GetCommandsToAchieveTargetValue(parent, row["PARENT"].ToString(), out List<Tuple<CadItemInstance, string>> parentCommands))

@@ -209,7 +209,7 @@ namespace Project.WebHost.Cad.Utils
 
                 // The dialog is modal and cannot be cancelled by the user. It closes only in the
                 // finally blocks below, whether the download works or fails.
-                activity._Dialog = new Dialog(activity, Resource.Style.WaitDialogTheme);
+                Dialog dialog = activity._Dialog = new Dialog(activity, Resource.Style.WaitDialogTheme);
                 ProgressBar progressBar = new ProgressBar(activity);
                 activity._Dialog.SetContentView(progressBar);
                 progressBar.Indeterminate = true;
@@ -255,9 +255,10 @@ namespace Project.WebHost.Cad.Utils
                     }
                     finally
                     {
-                        if (activity._Dialog != null)
+                        // Each task closes its own dialog, so a later command's dialog is left open.
+                        dialog.Dismiss();
+                        if (activity._Dialog == dialog)
                         {
-                            activity._Dialog.Dismiss();
                             activity._Dialog = null;
                         }
 
@@ -336,7 +337,7 @@ namespace Project.WebHost.Cad.Utils
                     path = "dir?dir=" + path;
                 }
 
-                activity._Dialog = new Dialog(activity, Resource.Style.WaitDialogTheme);
+                Dialog dialog = activity._Dialog = new Dialog(activity, Resource.Style.WaitDialogTheme);
                 ProgressBar progressBar = new ProgressBar(activity);
                 activity._Dialog.SetContentView(progressBar);
                 progressBar.Indeterminate = true;
@@ -354,9 +355,9 @@ namespace Project.WebHost.Cad.Utils
                         try
                         {
                             bool isUnix = true;
-                            string dir = path.Substring(3 + 7);
+                            string dir = path.Substring("dir?dir=".Length);
                             dir = dir.Replace("%5C", "/");
-                            if(dir.Contains("\\"))
+                            if(pathOrig.Contains("\\"))
                             {
                                 isUnix = false;
                             }
@@ -364,7 +365,7 @@ namespace Project.WebHost.Cad.Utils
                             List<Android.Net.Uri> fileuris = new List<Android.Net.Uri>();
 
                             // The listing is asked for with pathOrig, the raw script value, not
-                            // the encoded path. The encoded form is used only to work out isUnix.
+                            // the encoded path; isUnix tells whether it uses backslashes.
                             MobileFileUtils.GetDirectoryEntries(activity, pathOrig, isUnix, out filenames, out fileuris);
 
                             jRet.filenames = filenames;
@@ -391,11 +392,12 @@ namespace Project.WebHost.Cad.Utils
                     }
                     finally
                     { 
-                        if (activity._Dialog != null)
+                        // Each task closes its own dialog, so a later command's dialog is left open.
+                        dialog.Dismiss();
+                        if (activity._Dialog == dialog)
                         {
-                            activity._Dialog.Dismiss();
                             activity._Dialog = null;
-                        }                      
+                        }
 
                         try
                         {

@@ -358,6 +358,11 @@ namespace Project.WebHost.Cad.Utils
                 byte[] jbu = System.Text.Encoding.UTF8.GetBytes(joError.ToString());
                 return jbu;
             }
+            finally
+            {
+                // The call is over: release the client's channel.
+                client.Abort();
+            }
         }
 
         public static bool InvokeRemoteCodeAsynchronously(
@@ -395,6 +400,7 @@ namespace Project.WebHost.Cad.Utils
 
             client.InvokeRemoteCodeCompleted += (sender, e) =>
             {
+                client.Abort();
                 // With no callback or no viewer, the reply is dropped and nothing is done with it.
                 if (onCompleted != null && cadViewer != null)
                 {
@@ -542,8 +548,9 @@ namespace Project.WebHost.Cad.Utils
                         && _ii.Item.Setup.Contains("<isTimestamp>1</isTimestamp>")
                 );
             // The new page gets the next timestamp from the controller, stored as text, in the
-            // child whose Setup holds the isTimestamp flag.
-            timestampContainerItemInstance.Value = controller.GetNextTimestampTextboxValue().ToString();
+            // child whose Setup holds the isTimestamp flag. A page with no such child gets none.
+            if (timestampContainerItemInstance != null)
+                timestampContainerItemInstance.Value = controller.GetNextTimestampTextboxValue().ToString();
 
             //Update VR after Setvalue completion (UI)
             if (!controller.itemsToUpdateVRAfterNextSetValueTransaction.ContainsKey(icMaster))

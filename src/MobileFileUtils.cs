@@ -84,7 +84,16 @@ namespace NorroLix.Utils.File
                     new JProperty("bytes", photo))));
             var binding = new BasicHttpBinding { MaxBufferSize = 64000000, MaxReceivedMessageSize = 64000000 };
             var client = new svCadSync.IsvCadClient(binding, new EndpointAddress(ServerURLUtils.GetUnsafeFormURL()));
-            JObject reply = JObject.Parse(Encoding.UTF8.GetString(client.InvokeRemoteCode_Model2(json.ToString())));
+            byte[] replyBytes;
+            try
+            {
+                replyBytes = client.InvokeRemoteCode_Model2(json.ToString());
+            }
+            finally
+            {
+                client.Abort();
+            }
+            JObject reply = JObject.Parse(Encoding.UTF8.GetString(replyBytes));
             if ((bool?)reply["error"] == true)
                 throw new Exception((string)reply["message"]);
         }

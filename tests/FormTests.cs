@@ -117,6 +117,10 @@ public class FormTests
         Assert.False(RemItemsContainerPage(Viewer, Controller, first));
         Assert.True(RemItemsContainerAllPages(Viewer, Controller, master));
         Assert.Equal(0, master.GetPageCount());
+
+        master.Item.GetItem(0).GetItem(1).Setup = null; // pages with no timestamp box
+        Assert.NotNull(AddItemsContainerPage(Viewer, Controller, master));
+        Assert.Equal(1, master.GetPageCount());
     }
 
     [Fact]

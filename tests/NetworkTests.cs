@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Android.App;
@@ -99,6 +101,18 @@ public class NetworkTests
         Assert.True(reply.error);
         Assert.StartsWith("Não foi possível obter dados da URL", (string)reply.msg);
         Assert.Null(activity._Dialog);
+        Assert.DoesNotContain(Dialog.Showing, d => d.Context == activity);
+
+        lock (Events) Events.Clear();
+        var silent = new TcpListener(IPAddress.Loopback, 0); // answers only by closing
+        silent.Start();
+        Assert.True(UserMessage(Cmd("GetUrlDataAsync", ("url", $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/"))));
+        Assert.True(UserMessage(Cmd("GetUrlDataAsync", ("url", "http://ezshare.card/download?file=A:%5Cdata.bin"))));
+        WaitEvent(999999002);
+        silent.Stop();
+        for (int i = 0; i < 200 && Count(999999002) < 2; i++)
+            Thread.Sleep(50);
+        Assert.Equal(2, Count(999999002));
         Assert.DoesNotContain(Dialog.Showing, d => d.Context == activity);
     }
 

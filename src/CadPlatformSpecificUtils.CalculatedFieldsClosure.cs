@@ -13,7 +13,7 @@ namespace Project.WebHost.Cad.Utils
                 // Any exception from the recalculation is swallowed here.
                 try
                 {
-                    zx.v.GetController().RunCalculatedFields(999999001, -1, jRet);
+                    outer.v.GetController().RunCalculatedFields(999999001, -1, jRet);
                 }
                 catch (Exception)
                 {

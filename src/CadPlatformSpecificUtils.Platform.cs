@@ -32,7 +32,8 @@ namespace Project.WebHost.Cad.Utils
 
         private sealed partial class CalculatedFieldsClosure
         {
-            internal dynamic zx;
+            /// <summary>The enclosing closure, which holds the viewer v.</summary>
+            internal dynamic outer;
             internal dynamic jRet;
         }
     }

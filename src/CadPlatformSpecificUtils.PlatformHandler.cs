@@ -40,11 +40,11 @@ namespace Project.WebHost.Cad.Utils
 							// A Time of -1 means none was reported, so the current UTC time is
 							// used instead.
 							if (t != -1) {
-								long f = (long)(t / 1000);
+								long seconds = t / 1000;
 								// Treats Time as Unix epoch milliseconds: truncating to whole
 								// seconds drops the sub-second part, so 1700000000999 becomes
 								// 1700000000 seconds after 1970 UTC.
-								date = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(f);
+								date = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(seconds);
 							} else {
 								date = DateTime.UtcNow;
 							}

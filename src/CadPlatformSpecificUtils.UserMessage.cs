@@ -80,11 +80,9 @@ namespace Project.WebHost.Cad.Utils
                 {
                     return false;
                 }
-                CadItem _item = i.Item;
-
                 // The cache is stored on the CadItem definition found through the sibling
                 // instance, not on the instance itself.
-                _item.Cache = cmd.data;
+                i.Item.Cache = cmd.data;
 
                 return true;
             }
@@ -97,11 +95,9 @@ namespace Project.WebHost.Cad.Utils
                 {
                     return false;
                 }
-                CadItem _item = i.Item;
-
                 // Returns the cached value on cmd.data. A missing sibling gives false, and
                 // cmd.data is left unchanged.
-                cmd.data = _item.Cache;
+                cmd.data = i.Item.Cache;
                 return true;
             }
             else if (id == "IsNewApp")
@@ -349,7 +345,6 @@ namespace Project.WebHost.Cad.Utils
                 Task task = new Task(() =>
                 {
                     dynamic jRet = new ExpandoObject();
-                    List<dynamic> files = new List<dynamic>();
                     try
                     { 
                         try
@@ -579,8 +574,7 @@ namespace Project.WebHost.Cad.Utils
                 Android.Net.Uri uri = cmd.uri;
                 // Reads the whole file into memory on the calling thread, and returns the bytes on
                 // cmd.bytes.
-                byte[] fileBytes = MobileFileUtils.GetFileFromUri(activity, uri);
-                cmd.bytes = fileBytes;
+                cmd.bytes = MobileFileUtils.GetFileFromUri(activity, uri);
             }
             else if (id == "FireEvent")
             {
@@ -707,8 +701,7 @@ namespace Project.WebHost.Cad.Utils
                 {
                     return false;
                 }
-                CadItemInstance nextPageContainer = controller.Cd.MasterItemInstances[next];
-                cmd.nextPageContainer = nextPageContainer;
+                cmd.nextPageContainer = controller.Cd.MasterItemInstances[next];
                 return true;
             }
 
@@ -820,8 +813,7 @@ namespace Project.WebHost.Cad.Utils
                 {
                     return false;
                 }
-                CadViewer cv = (CadViewer)cadViewer;
-                Item item = cv.GetItem(cameraitemid);
+                Item item = v.GetItem(cameraitemid);
                 if (item == null || !(item is ItemUSBCamera))
                 {
                     return false;
@@ -846,16 +838,14 @@ namespace Project.WebHost.Cad.Utils
                 {
                     return false;
                 }
-                CadViewer cv = (CadViewer)cadViewer;
-                Item item = cv.GetItem(itemid);
+                Item item = v.GetItem(itemid);
                 if (item == null || !(item is ItemUSBCamera))
                 {
                     return false;
                 }
                 ItemUSBCamera usbCameraItem = (ItemUSBCamera)item;
                 // Returns the raw bytes on cmd.pictureBytes without storing them in any item.
-                byte[] pictureBytes = usbCameraItem.TakePictureAsByteArray(width, height);
-                cmd.pictureBytes = pictureBytes;
+                cmd.pictureBytes = usbCameraItem.TakePictureAsByteArray(width, height);
 
             }
             else if (id == "IsCameraOpened")
@@ -871,8 +861,7 @@ namespace Project.WebHost.Cad.Utils
                 {
                     return false;
                 }
-                CadViewer cv = (CadViewer)cadViewer;
-                Item item = cv.GetItem(cameraitemid);
+                Item item = v.GetItem(cameraitemid);
                 if (item == null || !(item is ItemUSBCamera))
                 {
                     return false;

@@ -89,8 +89,7 @@ namespace Project.WebHost.Cad.Utils
         {
             CadItemInstance currentItemInstance = controller.Cd.CurrItemInstance;
             int containerId = currentItemInstance.Item.CodItemType;
-            bool result = containerId == ID;
-            return result;
+            return containerId == ID;
         }
 
         public static bool ValidateCurrentItemInstance(ICadViewer cadViewer, CadController controller, bool checkMandatoryFields)
@@ -107,7 +106,7 @@ namespace Project.WebHost.Cad.Utils
             bool isValid;
             // Both flags are inverted. When mandatory fields are not checked, the save is told to
             // skip that check. The method returns isValid, not the save result.
-            bool result = EditCadStaticData.cViewer.SaveCadAs(ref cadId, editCadActivity.cesto, false, null,
+            EditCadStaticData.cViewer.SaveCadAs(ref cadId, editCadActivity.cesto, false, null,
                 !checkMandatoryFields, out isValid,
                 !checkMandatoryFields,
                 false
@@ -344,8 +343,7 @@ namespace Project.WebHost.Cad.Utils
 
             try
             {
-                byte[] bytes = client.InvokeRemoteCode_Model2(_json.ToString());
-                return bytes;
+                return client.InvokeRemoteCode_Model2(_json.ToString());
             }
             catch (Exception ex)
             {
@@ -355,8 +353,7 @@ namespace Project.WebHost.Cad.Utils
                     new JProperty("error", true),
                     new JProperty("message", ex.Message)
                 );
-                byte[] jbu = System.Text.Encoding.UTF8.GetBytes(joError.ToString());
-                return jbu;
+                return System.Text.Encoding.UTF8.GetBytes(joError.ToString());
             }
             finally
             {
@@ -480,7 +477,7 @@ namespace Project.WebHost.Cad.Utils
                 {
                     // Scroll to control in UI
                     CadViewer _cadViewer = (CadViewer)cadViewer;
-                    Item it = _cadViewer.GetItemOrDefault((decimal)targetItemInstanceItem.CodItemType);
+                    Item it = _cadViewer.GetItemOrDefault(targetItemInstanceItem.CodItemType);
 
                     // The work runs off the UI thread. It waits 300 ms, scrolls on the UI thread,
                     // waits another 300 ms, then sets focus, which gives any navigation time to
@@ -642,7 +639,7 @@ namespace Project.WebHost.Cad.Utils
                 return -1;
 
             //Get Timestamp textbox ID from ItemsContainerID
-            int idTimestamp = Project.WebHost.Cad.Common.GenericProvider.GenericProviderUtils.GetTimestampTextboxID_From_ItemsContainerIDAsDecimal((decimal)iiContainer.Item.CodItemType);
+            int idTimestamp = Project.WebHost.Cad.Common.GenericProvider.GenericProviderUtils.GetTimestampTextboxID_From_ItemsContainerIDAsDecimal(iiContainer.Item.CodItemType);
             // -1 means no timestamp textbox is mapped to this container type.
             if (idTimestamp == -1)
                 return -1;
@@ -668,7 +665,7 @@ namespace Project.WebHost.Cad.Utils
                 return false;
 
             //Get Timestamp textbox ID from ItemsContainerID
-            int idTimestamp = Project.WebHost.Cad.Common.GenericProvider.GenericProviderUtils.GetTimestampTextboxID_From_ItemsContainerIDAsDecimal((decimal)iiContainer.Item.CodItemType);
+            int idTimestamp = Project.WebHost.Cad.Common.GenericProvider.GenericProviderUtils.GetTimestampTextboxID_From_ItemsContainerIDAsDecimal(iiContainer.Item.CodItemType);
             if (idTimestamp == -1)
                 return false;
 
@@ -691,12 +688,10 @@ namespace Project.WebHost.Cad.Utils
 
         public static CadItemInstance GetItemInstance_By_IDItem(ICadViewer cadViewer, CadController controller, int ID, CadItemInstance formItemInstance)
         {
-            CadItemInstance iiFound = CadController.FirstOrDefaultBrotherItemInstance(
+            return CadController.FirstOrDefaultBrotherItemInstance(
                    formItemInstance,
                    _ii => _ii.Item.CodItemType == ID
                 );
-
-            return iiFound;
         }
 
         public static NorroLix.Locations.Location GetLastFoundLocation(ICadViewer cadViewer, CadController controller, int ID, CadItemInstance formItemInstance)
@@ -711,8 +706,7 @@ namespace Project.WebHost.Cad.Utils
             if (iiLocation == null || iiLocation.Value == null)
                 return null;
 
-            String locationText = iiLocation.Value;
-            Project.WebHost.Cad.View.Items.ItemGPS.DecodeGPSFromString(locationText, out double latitude, out double longitude, out DateTime locationTimestamp);
+            Project.WebHost.Cad.View.Items.ItemGPS.DecodeGPSFromString(iiLocation.Value, out double latitude, out double longitude, out DateTime locationTimestamp);
 
             return new NorroLix.Locations.Location { Lat = latitude, Lon = longitude, D = locationTimestamp };
         }

@@ -17,8 +17,8 @@ namespace Project.WebHost.Cad.Utils
 			/// </summary>
 			internal NorroLix.Locations.Location getLocation() {
 				if (cadViewer!=null && cadViewer is CadViewer) {
-					CadViewer cadViewer2 = (CadViewer)cadViewer;
-					var activity = cadViewer2.activity;
+					CadViewer viewer = (CadViewer)cadViewer;
+					var activity = viewer.activity;
 					if (activity is EditCadActivity) {
 						if (!PermissionUtils.HasGPSPermission(activity)) {
 							if (CommonData.requestedGetLocationPermission) {//if we have already requested it in this run, it means user does not want us to acess it
@@ -65,8 +65,8 @@ namespace Project.WebHost.Cad.Utils
 
 			internal bool startTimer(int interval) {
 				if (cadViewer != null && cadViewer is CadViewer) {
-					CadViewer cadViewer2 = (CadViewer)cadViewer;
-					var activity = cadViewer2.activity;
+					CadViewer viewer = (CadViewer)cadViewer;
+					var activity = viewer.activity;
 					if (activity is EditCadActivity) {
 						EditCadActivity ec = (EditCadActivity)activity;
 						// The interval must be set before startTimer, which runs with the value
@@ -80,8 +80,8 @@ namespace Project.WebHost.Cad.Utils
 			}
 			internal bool stopTimer() {
 				if (cadViewer != null && cadViewer is CadViewer) {
-					CadViewer cadViewer2 = (CadViewer)cadViewer;
-					var activity = cadViewer2.activity;
+					CadViewer viewer = (CadViewer)cadViewer;
+					var activity = viewer.activity;
 					if (activity is EditCadActivity) {
 						EditCadActivity ec = (EditCadActivity)activity;
 						ec.stopTimer();
@@ -92,8 +92,8 @@ namespace Project.WebHost.Cad.Utils
 			}
 			internal bool isTimerActive() {
 				if (cadViewer != null && cadViewer is CadViewer) {
-					CadViewer cadViewer2 = (CadViewer)cadViewer;
-					var activity = cadViewer2.activity;
+					CadViewer viewer = (CadViewer)cadViewer;
+					var activity = viewer.activity;
 					if (activity is EditCadActivity) {
 						return ((EditCadActivity)activity).isTimerActive();
 					}

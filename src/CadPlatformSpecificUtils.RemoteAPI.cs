@@ -234,34 +234,34 @@ namespace Project.WebHost.Cad.Utils
 						if (index < 0)
 							break;
 						//parse DATE and DIR via begin line
-						String str1 = response.Substring(0, index);
-						bool isDir = str1.Contains("&lt;DIR&gt;");
+						String lineStart = response.Substring(0, index);
+						bool isDir = lineStart.Contains("&lt;DIR&gt;");
 						// The date is the text before the first run of five spaces; the DIR marker
 						// or size after it is dropped.
-						int index1 = str1.IndexOf("     ");
+						int index1 = lineStart.IndexOf("     ");
 						if (index1 < 0)
-							throw new Exception($"Could not remove the DIR or FILE_SIZE portion of '{str1}'");
+							throw new Exception($"Could not remove the DIR or FILE_SIZE portion of '{lineStart}'");
 
-						str1 = str1.Substring(0, index1).Trim();
+						lineStart = lineStart.Substring(0, index1).Trim();
 						// Pads single-digit parts with zeros so the exact format parses, e.g.
 						// "2021- 3- 5  9: 4: 7" becomes "2021-03-05 09:04:07".
-						str1 = str1.Replace("   ", " ").Replace("- ", "-0").Replace(": ", ":0").Replace("  ", " 0");
-						if (!DateTime.TryParseExact(str1, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date))
-							throw new Exception($"Could not parse '{str1}' to DateTime");
+						lineStart = lineStart.Replace("   ", " ").Replace("- ", "-0").Replace(": ", ":0").Replace("  ", " 0");
+						if (!DateTime.TryParseExact(lineStart, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date))
+							throw new Exception($"Could not parse '{lineStart}' to DateTime");
 
 						//parse HREF
-						String str2 = response.Substring(index + REF_length);
-						index1 = str2.IndexOf("\">");
+						String fromHref = response.Substring(index + REF_length);
+						index1 = fromHref.IndexOf("\">");
 						if (index1 < 0)
-							throw new Exception($"Could not extract href from '{str2}'");
+							throw new Exception($"Could not extract href from '{fromHref}'");
 
-						string href = str2.Substring(0, index1);
+						string href = fromHref.Substring(0, index1);
 						//parse FILENAME
-						String str3 = str2.Substring(index1 + greaterThan_length);
-						index1 = str3.IndexOf("</a>");
+						String fromFileName = fromHref.Substring(index1 + greaterThan_length);
+						index1 = fromFileName.IndexOf("</a>");
 						if (index1 < 0)
-							throw new Exception($"Could not extract filename from '{str3}'");
-						string fileName = str3.Substring(0, index1).Trim();
+							throw new Exception($"Could not extract filename from '{fromFileName}'");
+						string fileName = fromFileName.Substring(0, index1).Trim();
 
 						dynamic o = new JObject();
 						o.date = date;

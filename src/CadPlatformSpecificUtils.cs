@@ -229,9 +229,9 @@ namespace Project.WebHost.Cad.Utils
             {
                 // The given value is matched against the current pick-list entries. A non-empty
                 // match replaces it, and a null or empty result leaves the value as passed.
-                String dictText = controller.GetValueAmongCurrentDICTEntries(iiFound, value);
-                if (dictText != null && dictText != "")
-                    value = dictText;
+                String dictValue = controller.GetValueAmongCurrentDICTEntries(iiFound, value);
+                if (dictValue != null && dictValue != "")
+                    value = dictValue;
             }
 
             if (formItemInstance.Item.ComponentType == CadItemComponentType.CalculatedField)

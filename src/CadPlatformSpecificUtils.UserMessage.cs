@@ -222,12 +222,10 @@ namespace Project.WebHost.Cad.Utils
                     dynamic jRet = new ExpandoObject();
                     try
                     {
-                        byte[] bytes;
                         try
                         {
                             using WebClient webClient = new WebClient();
-                            bytes = webClient.DownloadData(url);
-                            jRet.bytes = bytes;   
+                            jRet.bytes = webClient.DownloadData(url);
                         }
                         catch(Exception exDown)
                         {
